@@ -105,6 +105,12 @@ public static partial class CatalogValidation
             Ensure(catalog.Schemas.TryGetValue(table, out var schema)
                 && schema.EnumerateArray().Any(c => CatalogBuilder.S(c, "name") == field && CatalogBuilder.S(c, "typeStr") == expected),
                 "Source schema changed: " + table + "." + field);
+
+        void Attrs(IEnumerable<JsonElement> entries)
+        {
+            foreach (var entry in entries)
+                Ensure(attributes.Contains(CatalogBuilder.S(entry, "attr")), "Unknown attribute");
+        }
     }
 
     internal static void Ensure(bool condition, string message)

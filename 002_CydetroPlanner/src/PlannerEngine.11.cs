@@ -72,7 +72,7 @@ public sealed partial class PlannerEngine : IDisposable
         internal JsonObject BuildBuildingRow(JsonObject u)
         {
 
-            return Engine.Infrastructure(PlannerEngine.GetString(u, "buildingId"), 1.0, addTune: true);
+            return Engine.Infrastructure(PlannerEngine.GetString(u, "buildingId"), 1.0, utility: true);
         }
 
         internal JsonObject SumColumn(string key, bool add = false)

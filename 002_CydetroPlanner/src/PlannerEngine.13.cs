@@ -25,6 +25,7 @@ public sealed partial class PlannerEngine:IDisposable{
             // unchanged.
             var routes=ToObjectList(local["routes"]).Select(r=>{JsonObject route=CloneObject(r);route["fromId"]=NodeId(r["from"]);route["toId"]=NodeId(r["to"]);route["name"]=Engine.Name(GetString(r,"itemId"));JsonObject routeFlow=ToObjectList(localFlow["routes"]).FirstOrDefault(f=>GetString(f,"id")==GetString(r,"id"));if(routeFlow!=null)route["flow"]=CloneObject(routeFlow);return route;});
             return BuildObject(new object[]{"id",bid,"name",GetString(plan,"name"),"totals",Engine.Totals(plan,(JsonObject)localFlow["fuelPower"],GetNumber(localFlow,"powerTransfer")),"logistics",local,"nodes",ToJsonArray(nodes),"flow",localFlow,"routes",ToJsonArray(routes),"labels",plan["labels"]??new JsonArray(),"warnings",local["warnings"]});}}
+    private sealed class DelegateCache{public static readonly DelegateCache Shared=new();public static Func<JsonObject,double>? EmptyRate;internal double PositiveTransfer(JsonObject u)=>Math.Max(0,GetNumberOr(u,"transfer"));}
     private sealed class BaseContext{public JsonObject baseData;public PlannerEngine.PlanAnalyzer planBuilder;}
     /// <summary>
     /// Only legs going "out" count. A leg is taken only when the report's side matches both this

@@ -10,24 +10,47 @@ namespace Cydetro.Planner;
 
 public sealed partial class PlannerEngine : IDisposable
 {
+    JsonObject Flow(JsonObject plan, FlowOptions options) => new FlowContext { Engine = this, options = options }.Flow(plan);
+
+    private sealed partial class FlowContext
+    {
+    public PlannerEngine Engine;
+    public FlowOptions options;
+    public List<Entity> entities;
+    public Dictionary<string, Entity> EntitiesById;
+    public List<JsonObject> automatic, valid, active;
+    public Dictionary<string, List<string>> dependencies;
+    public Dictionary<string, string> owner;
+    public HashSet<string> unknown;
+    public List<string> queue, itemIds;
+    public List<List<JsonObject>> splitGroups;
+    public bool splitResolved;
+    public Dictionary<string, int> order, rank;
+    public List<Entity> demandOrder;
+    public Dictionary<string, double> utilizationLimits;
+    public Solution solution;
+    public Func<Entity, bool> EntityFilter, IsSourceEntity;
+    public Func<JsonObject, int> RankOf;
+
     /// <summary>
     /// Builds one entity per placed machine instance, links them by explicit and automatic liquid
     /// routes, then alternately lowers and raises utilization until no machine changes by more than
     /// 1e-9.
     /// </summary>
-    JsonObject Flow(JsonObject plan, FlowOptions options)
+    internal JsonObject Flow(JsonObject plan)
     {
-        var totals = Totals(plan);
-        var flow = Logistics(plan);
-        var instances = Individuals(flow);
+        var totals = Engine.Totals(plan);
+        var flow = Engine.Logistics(plan);
+        var instances = Engine.Individuals(flow);
         entities = [];
         foreach (var instance in instances)
         {
             var group = GetString(instance, "groupId");
+            var matcher = new GroupMatcher { group = group, Context = this };
             var row = options.Rows.GetValueOrDefault(group) ??
-                ToObjectList(totals["rows"]).FirstOrDefault(r => PlanGroup(r) == group);
-            var supply = ToObjectList(totals["supplies"]).FirstOrDefault(r => SourceGroup(r) == group);
-            var programLine = ToObjectList(plan["utilities"]).FirstOrDefault(r => Program(r) == group);
+                ToObjectList(totals["rows"]).FirstOrDefault(matcher.MatchesRecipe);
+            var supply = ToObjectList(totals["supplies"]).FirstOrDefault(matcher.MatchesSource);
+            var programLine = ToObjectList(plan["utilities"]).FirstOrDefault(matcher.MatchesUtility);
             var entity = new Entity
             {
                 Id = GetString(instance, "id"),
@@ -37,7 +60,7 @@ public sealed partial class PlannerEngine : IDisposable
                 Storage = GetString(supply?["source"], "kind") is "warehouse" or "shuttle" or "cistern" or "plasma"
             };
             if (programLine is not null && GetString(programLine, "fuelItemId") != "")
-                entity.Inputs[GetString(programLine, "fuelItemId")] = FuelDemand(programLine);
+                entity.Inputs[GetString(programLine, "fuelItemId")] = Engine.FuelDemand(programLine);
             if (row is not null)
             {
                 foreach (var ingredient in ToObjectList(row["recipe"]?["inputs"]))
@@ -81,10 +104,11 @@ public sealed partial class PlannerEngine : IDisposable
             if (GetString(source, "kind") is not ("cistern" or "plasma")) continue;
             // The 1e-8 tolerance lets a tank whose known volume equals its capacity up to rounding
             // count as full.
-            if (GetNumberOr(Volume(source?["inventory"]), "known") >= GetNumberOr(source, "capacityVolume") - 1e-8) options.Full.Add(tank.Id);
+            if (GetNumberOr(Engine.Volume(source?["inventory"]), "known") >= GetNumberOr(source, "capacityVolume") - 1e-8) options.Full.Add(tank.Id);
             foreach (var inv in ToObjectList(source?["inventory"]))
             {
                 var item = GetString(inv, "itemId");
+                var link = new ItemBuffer { item = item };
                 foreach (var consumer in entities)
                 {
                     // Automatic liquid links are only made between a tank and machines sharing the
@@ -92,8 +116,8 @@ public sealed partial class PlannerEngine : IDisposable
                     if (consumer.Id == tank.Id || options.Bases.GetValueOrDefault(consumer.Group) != options.Bases.GetValueOrDefault(tank.Group)) continue;
                     // Producing recipes and non-storage sources feed the tank, and recipes
                     // consuming the item draw from it, so a tank can sit on both sides.
-                    if ((consumer.Kind == "recipe" || consumer.Kind == "source" && !consumer.Storage) && consumer.Outputs.ContainsKey(item)) AddAutoLiquidLink(consumer, tank, item);
-                    if (consumer.Kind == "recipe" && consumer.Inputs.ContainsKey(item)) AddAutoLiquidLink(tank, consumer, item);
+                    if ((consumer.Kind == "recipe" || consumer.Kind == "source" && !consumer.Storage) && consumer.Outputs.ContainsKey(item)) AddAutoLiquidLink(consumer, tank, ref link);
+                    if (consumer.Kind == "recipe" && consumer.Inputs.ContainsKey(item)) AddAutoLiquidLink(tank, consumer, ref link);
                 }
             }
         }
@@ -142,7 +166,7 @@ public sealed partial class PlannerEngine : IDisposable
         // below.
         for (var round = 0; round < 200; round++)
         {
-            CheckBudget();
+            Engine.CheckBudget();
             var reduced = false;
             foreach (var e in entities.Where(IsKnownRecipe))
             {
@@ -188,24 +212,11 @@ public sealed partial class PlannerEngine : IDisposable
         var machines = new JsonObject();
         foreach (var e in entities)
         {
+            var ports = new EntityPorts { Entity2 = e, Context = this };
             var stockCargo = e.Stock.Keys;
-            var routeCargo = valid.Where(r => GetString(r, "from") == e.Id || GetString(r, "to") == e.Id).Select(r => GetString(r, "itemId"));
-            var cargo = stockCargo.Concat(routeCargo).Distinct().ToList();
-            machines[e.Id] = BuildObject(new object[] { "inputs", BuildPorts("in"), "outputs", BuildPorts("out"), "utilization", unknown.Contains(e.Id) ? null : e.Utilization });
-            Dictionary<string, JsonNode> BuildPorts(string side) => cargo.ToDictionary(item => item, item =>
-            {
-                var key = RegisterNode(e, item, side);
-                var requested = e.Stock.GetValueOrDefault(item);
-                var claims = side == "in" ? (IReadOnlyDictionary<string, double>)solution.Received : solution.Claims;
-                var granted = claims.GetValueOrDefault(key);
-                // Output ports also count what was drawn from storage, so actual exceeds granted
-                // by the withdrawal.
-                var actual = side == "out" ? granted + solution.Withdrawals.GetValueOrDefault(key) : granted;
-                // Input rates of an unknown machine are hidden entirely rather than shown as
-                // possibly wrong numbers.
-                if (unknown.Contains(e.Id) && side == "in") return (JsonNode)null;
-                return BuildObject(new object[] { "requested", requested, "reserved", granted - requested, "granted", granted, "actual", actual, "unresolved", unknown.Contains(e.Id) && side == "out" ? requested : null });
-            });
+            var routeCargo = valid.Where(ports.IsAttached).Select(r => GetString(r, "itemId"));
+            var cargo = new CargoBuffer { cargo = stockCargo.Concat(routeCargo).Distinct().ToList() };
+            machines[e.Id] = BuildObject(new object[] { "inputs", ports.BuildPorts("in", ref cargo), "outputs", ports.BuildPorts("out", ref cargo), "utilization", unknown.Contains(e.Id) ? null : e.Utilization });
         }
         var stockDraw = new Dictionary<string, double>();
         foreach (var e in entities)
@@ -217,17 +228,18 @@ public sealed partial class PlannerEngine : IDisposable
                 stockDraw[portKey] = stockDraw.GetValueOrDefault(portKey) + solution.Withdrawals.GetValueOrDefault(PortKey(e.Id, item));
             }
         var fuelPower = new JsonObject();
-        foreach (var line in ToObjectList(plan["utilities"]).Where(Fuel))
+        foreach (var line in ToObjectList(plan["utilities"]).Where(Engine.Fuel))
         {
             var node = machines[$"utility:{GetString(line, "id")}:machine:1"];
             // Generator power is zero with no fuel demand, null when the generator's utilization
             // is unknown, and otherwise production times availability percent times utilization.
-            fuelPower[GetString(line, "id")] = FuelDemand(line) <= 0
+            fuelPower[GetString(line, "id")] = Engine.FuelDemand(line) <= 0
                 ? 0
-                : node is not null && node["utilization"] is null ? null : GetNumberOr(buildings.GetValueOrDefault(GetString(line, "buildingId")), "powerProduction") * GetNumberOr(line, "availability") / 100.0 * GetNumberOr(node, "utilization");
+                : node is not null && node["utilization"] is null ? null : GetNumberOr(Engine.buildings.GetValueOrDefault(GetString(line, "buildingId")), "powerProduction") * GetNumberOr(line, "availability") / 100.0 * GetNumberOr(node, "utilization");
         }
         return BuildObject(new object[] {
             "automaticRoutes", ToJsonArray(automatic), "fuelPower", fuelPower, "ports", machines, "routes", ToJsonArray(outputRoutes), "stockDraw", stockDraw, "warnings", unknown.Count > 0 ? new[] { $"{unknown.Count} machine(s) have cyclic, unknown or unresolved flow. Current rates are shown as ?." } : []
         });
+    }
     }
 }

@@ -55,11 +55,12 @@ public sealed partial class PlannerEngine : IDisposable
         // Routes are cloned so that writing the "invalid" flag leaves the plan's own route objects
         // unchanged.
         var routes = ToObjectList(p["logistics"]?["routes"]).Select(CloneObject).ToList();
+        var routeSet = new RouteSet { Plan = p, routes = routes };
         foreach (var r in routes)
         {
             var f = nodes.FirstOrDefault(n => GetString(n, "id") == GetString(r["from"], "node"));
             var t = nodes.FirstOrDefault(n => GetString(n, "id") == GetString(r["to"], "node"));
-            bool invalid = f == null || t == null || GetNumber(f, "count") < GetNumberOr(r["from"], "unit") || GetNumber(t, "count") < GetNumberOr(r["to"], "unit") || !RouteCompatible(f, t, GetString(r, "itemId")) || !CanShuttle(GetString(r["from"], "node"), GetString(r, "itemId"), "input") || CanShuttle(GetString(r["to"], "node"), GetString(r, "itemId"), "output");
+            bool invalid = f == null || t == null || GetNumber(f, "count") < GetNumberOr(r["from"], "unit") || GetNumber(t, "count") < GetNumberOr(r["to"], "unit") || !RouteCompatible(f, t, GetString(r, "itemId")) || !routeSet.CanShuttle(GetString(r["from"], "node"), GetString(r, "itemId"), "input") || routeSet.CanShuttle(GetString(r["to"], "node"), GetString(r, "itemId"), "output");
             r["invalid"] = invalid; if (invalid) errors.Add($"Route for {Name(GetString(r, "itemId"))} has a missing building instance or incompatible item. Edit or remove it.");
         }
         foreach (var n in nodes)

@@ -2,25 +2,27 @@ using System.Text.Json.Nodes;
 using System.Text.Json;
 namespace Cydetro.Planner;
 public sealed partial class PlannerEngine:IDisposable {
+    JsonObject Report(JsonObject p)=>new PlanAnalyzer{Engine=this,Plan=p}.Report(p);
+    private sealed partial class PlanAnalyzer {
     /// <summary>
     /// Merges every base's plan into one network plan with base-qualified ids, runs a single flow
     /// solve over it, then derives shuttle, expedition, storage, buffer and power reports from that
     /// one result.
     /// </summary>
-    JsonObject Report(JsonObject p) {
+    internal JsonObject Report(JsonObject p) {
         var bases=ToObjectList(p["bases"]);
-        var shipments=ToObjectList(p["shipments"]);var expeditions=ToObjectList(p["expeditions"]);
-        var merged=EmptyPlan();merged["sources"]=new JsonArray();merged["utilities"]=new JsonArray();
+        shipments=ToObjectList(p["shipments"]);expeditions=ToObjectList(p["expeditions"]);
+        merged=Engine.EmptyPlan();merged["sources"]=new JsonArray();merged["utilities"]=new JsonArray();
         merged["logistics"]=BuildObject("dispatchers",new JsonArray(),"routes",new JsonArray(),"pointUsage","outgoing");
         // Stock transfers are switched on only when some shuttle or expedition exists, so a plan
         // with neither keeps the plain flow behaviour.
-        var options=new FlowOptions{StockTransfers=shipments.Count>0||expeditions.Count>0};
+        options=new FlowOptions{StockTransfers=shipments.Count>0||expeditions.Count>0};
         foreach(var b in bases) {
             var bid=GetString(b,"id");var plan=(JsonObject)b["plan"];
             foreach(var u in ToObjectList(plan["utilities"])) { var uu=CloneObject(u);uu["id"]=Qualified(bid,GetString(u,"id"));Arr(merged,"utilities").Add(uu); }
             foreach(var r in ToObjectList(plan["rows"])) {
                 var rr=CloneObject(r);rr["id"]=Qualified(bid,GetString(r,"id"));
-                var row=Row(rr,GetNumberOr(plan,"extraCycleSeconds"));
+                var row=Engine.Row(rr,GetNumberOr(plan,"extraCycleSeconds"));
                 options.Rows["recipe:"+GetString(rr,"id")]=row;
                 if(row["installedMachines"]!=null) { rr["mode"]="machines";rr["value"]=ToNode(row["installedMachines"]); }
                 Arr(merged,"rows").Add(rr);
@@ -30,7 +32,7 @@ public sealed partial class PlannerEngine:IDisposable {
                 // A storage already at or above capacity, within a 1e-8 tolerance, is marked full
                 // on its first machine port. Deposits and expeditions are exempt because they are
                 // not bounded stores.
-                if(kind is not ("deposit"or"expedition") && GetNumberOr(Volume(s["inventory"]),"known")>=GetNumberOr(s,"capacityVolume")-.00000001)
+                if(kind is not ("deposit"or"expedition") && GetNumberOr(Engine.Volume(s["inventory"]),"known")>=GetNumberOr(s,"capacityVolume")-.00000001)
                     options.Full.Add(QualifiedGroup(bid,"source:"+GetString(s,"id"))+":machine:1");
                 var ss=CloneObject(s);ss["id"]=Qualified(bid,GetString(s,"id"));
                 // A source that feeds an expedition starts with zero stock in the merged plan, so
@@ -62,11 +64,11 @@ public sealed partial class PlannerEngine:IDisposable {
         foreach(var e in expeditions) {
             if(ToObjectList(bases.First(b=>GetString(b,"id")==GetString(e,"baseId"))["plan"]?["logistics"]?["routes"])
                 .Any(r=>GetString(r["from"],"node")=="source:"+GetString(e,"sourceId")))
-                warnings.Add(GetString(SourceAt(p,e),"name")+": the delivery schedule replaces this expedition's local outgoing routes.");
+                warnings.Add(GetString(Engine.SourceAt(p,e),"name")+": the delivery schedule replaces this expedition's local outgoing routes.");
         }
         // The slot limit is read from the first building named "Shuttle Landing Pad". If no such
         // building exists, overbooking is never checked.
-        slots=new();slotLimit=GetNumber(buildings.Values.FirstOrDefault(b=>GetString(b,"name")=="Shuttle Landing Pad"),"shuttleSlots");
+        slots=new();slotLimit=GetNumber(Engine.buildings.Values.FirstOrDefault(b=>GetString(b,"name")=="Shuttle Landing Pad"),"shuttleSlots");
         // Slot use is counted per pad from valid shipments only, before any shipment is judged, so
         // IsSlotFull sees the totals for the whole network.
         foreach(var s in shipments.Where(IsShuttleValid))
@@ -75,7 +77,7 @@ public sealed partial class PlannerEngine:IDisposable {
                 slots[k]=slots.GetValueOrDefault(k)+GetNumberOr(s,"shuttles");
             }
         foreach(var r in shipments) {
-            var invalid=!ShuttleValid(p,r);
+            var invalid=!Engine.ShuttleValid(p,r);
             if(invalid)warnings.Add(GetString(r,"name")+": reconnect matching configured shuttle rows (500 volume per shuttle).");
             var reused=new[]{r["from"],r["to"]}.Any(HasMultipleShipments);
             if(reused)warnings.Add(GetString(r,"name")+": a shuttle row is connected more than once; delivery disabled.");
@@ -88,14 +90,14 @@ public sealed partial class PlannerEngine:IDisposable {
                 foreach(var o in ToObjectList(r[item]))
                     if(!invalid&&!reused&&!overbooked)AddRoute2("flight:"+GetString(r,"id")+":"+dir+":"+GetString(o,"itemId"),r[from],r[to],GetString(o,"itemId"),GetNumberOr(o,"quantity")*GetNumberOr(r,"shuttles")/GetNumberOr(r,"roundTripMinutes"));
             }
-            if(new[]{"cargo","returnCargo"}.Any(IsVolumeUnknown))warnings.Add(GetString(r,"name")+": cargo volume is unknown; verify capacity.");
+            if(new[]{"cargo","returnCargo"}.Any(new ShipmentContext{Record=r,Context=this}.IsVolumeUnknown))warnings.Add(GetString(r,"name")+": cargo volume is unknown; verify capacity.");
             // Each direction is checked on its own against the 1000 volume limit, using only the
             // known part of the volume.
-            foreach(var k in new[]{"cargo","returnCargo"})if(GetNumberOr(Volume(r[k]),"known")>1000)warnings.Add(GetString(r,"name")+": one delivery exceeds the receiving pad's 1,000 volume.");
+            foreach(var k in new[]{"cargo","returnCargo"})if(GetNumberOr(Engine.Volume(r[k]),"known")>1000)warnings.Add(GetString(r,"name")+": one delivery exceeds the receiving pad's 1,000 volume.");
         }
         foreach(var e in expeditions) {
-            var source=SourceAt(p,e);
-            if(!ExpeditionValid(p,e)) warnings.Add(GetString(source,"name")+": destination warehouse is not enabled for expedition input; delivery disabled.");
+            var source=Engine.SourceAt(p,e);
+            if(!Engine.ExpeditionValid(p,e)) warnings.Add(GetString(source,"name")+": destination warehouse is not enabled for expedition input; delivery disabled.");
             else if(GetString(e,"mode")=="repeat") {
                 // A repeating expedition supplies its whole inventory every interval. For example,
                 // 60 units every 30 minutes give 2 per minute at the source's first machine port.
@@ -106,17 +108,18 @@ public sealed partial class PlannerEngine:IDisposable {
         }
         // The flow must be solved before shuttle legs, storage rates and buffers are read, because
         // all of them look up its ports and routes.
-        flow=Flow(merged,options);routeMap=ToObjectList(flow["routes"]).ToDictionary(r=>GetString(r,"id"));
+        flow=Engine.Flow(merged,options);routeMap=ToObjectList(flow["routes"]).ToDictionary(r=>GetString(r,"id"));
         shipmentReports=shipments.Select(BuildShuttleRow).ToList();
         foreach(var so in shipmentReports) foreach(var leg in ToObjectList(so["legs"])) {
             // A leg is flagged only when its solved rate falls short of its maximum by more than
             // the tolerance. A leg with an unknown current rate is skipped.
-            var cur=GetNumber(leg,"current");if(cur!=null&&cur+.00000001<GetNumberOr(leg,"max"))warnings.Add($"{GetString(so,"name")}: {Name(GetString(leg,"itemId"))} delivers {cur:F3} / {GetNumberOr(leg,"max"):F3} per min. Check supply, routing and demand.");
+            var cur=GetNumber(leg,"current");if(cur!=null&&cur+.00000001<GetNumberOr(leg,"max"))warnings.Add($"{GetString(so,"name")}: {Engine.Name(GetString(leg,"itemId"))} delivers {cur:F3} / {GetNumberOr(leg,"max"):F3} per min. Check supply, routing and demand.");
         }
         storage=new();
         foreach(var b in bases) foreach(var s in ToObjectList(b["plan"]?["sources"])
             .Where(s=>GetString(s,"kind") is not("deposit"or"expedition"))) {
             var node=QualifiedGroup(GetString(b,"id"),"source:"+GetString(s,"id"));
+            var legs=new InboundLegCollector{source=s,baseContext=new BaseContext{baseData=b,planBuilder=this}};
             Dictionary<string,double> inflow=new(),outflow=new();bool unknown=false;
             // Flows are summed across every machine port of the storage node. A missing current
             // rate makes the whole storage unknown, and its empty time and volume rate are then
@@ -127,7 +130,7 @@ public sealed partial class PlannerEngine:IDisposable {
             double change=0;double? emptyMinutes=null;
             foreach(var item in old.Keys.Concat(inflow.Keys).Concat(outflow.Keys).Distinct()) {
                 var amount=inflow.GetValueOrDefault(item)-outflow.GetValueOrDefault(item);
-                var unit=GetNumber(items.GetValueOrDefault(item),"storage");
+                var unit=GetNumber(Engine.items.GetValueOrDefault(item),"storage");
                 // An item with no storage size counts as unknown only when it actually moves. A
                 // net flow of zero adds nothing to the volume rate.
                 if(unit==null&&Math.Abs(amount)>.00000001)
@@ -136,7 +139,7 @@ public sealed partial class PlannerEngine:IDisposable {
                 // example, 30 units draining at 3 per minute give 10 minutes.
                 if(amount<-.00000001)emptyMinutes=Math.Min(emptyMinutes??double.PositiveInfinity,old.GetValueOrDefault(item)/-amount);
             }
-            var v=Volume(s["inventory"]);
+            var v=Engine.Volume(s["inventory"]);
             if(GetNumberOr(v,"known")>=GetNumberOr(s,"capacityVolume")-.00000001) warnings.Add(GetString(b["plan"],"name")+" / "+GetString(s,"name")+": storage is full; make room before unloading.");
             // The time to fill is the free volume divided by the net volume growth per minute. For
             // example, 200 free volume at 5 per minute gives 40 minutes. It is clamped at zero
@@ -145,16 +148,16 @@ public sealed partial class PlannerEngine:IDisposable {
             if(fullMinutes!=null)warnings.Add($"{GetString(b["plan"],"name")} / {GetString(s,"name")}: full in {fullMinutes:F1} min at these rates.");
             storage.Add(BuildObject("baseId",GetString(b,"id"),"sourceId",GetString(s,"id"),"name",GetString(s,"name"),"incoming",inflow,"outgoing",outflow,
                 "emptyMinutes",unknown?null:emptyMinutes,"fullMinutes",fullMinutes,"volume",v["known"],"capacity",s["capacityVolume"],
-                "volumeRate",unknown||GetBool(v,"unknown")?null:change,"imports",GetInboundLegs("to"),"exports",GetInboundLegs("from"),"unknown",unknown||GetBool(v,"unknown")));
+                "volumeRate",unknown||GetBool(v,"unknown")?null:(double?)change,"imports",legs.GetInboundLegs("to"),"exports",legs.GetInboundLegs("from"),"unknown",unknown||GetBool(v,"unknown")));
         }
         allRoutes=ToObjectList(merged["logistics"]?["routes"]).Concat(options.Extra).Concat(ToObjectList(flow["automaticRoutes"])).ToList();
         foreach(var so in shipmentReports) foreach(var leg in ToObjectList(so["legs"])) {
             var shipment=so[GetString(leg,"direction")=="out"?"to":"from"];
-            double buffer=GetNumberOr(ToObjectList(SourceAt(p,shipment)["inventory"]).FirstOrDefault(i=>GetString(i,"itemId")==GetString(leg,"itemId")),"quantity");
+            double buffer=GetNumberOr(ToObjectList(Engine.SourceAt(p,shipment)["inventory"]).FirstOrDefault(i=>GetString(i,"itemId")==GetString(leg,"itemId")),"quantity");
             // The buffer needed is the lower of the destination's demand and the leg's maximum
             // rate, times the delivery interval, so it covers demand between arrivals.
             double needed=Math.Min(TotalDemand(QualifiedGroup(GetString(shipment,"baseId"),"source:"+GetString(shipment,"sourceId"))+":machine:1",GetString(leg,"itemId"),null),GetNumberOr(leg,"max"))*GetNumberOr(so,"interval");
-            leg["buffer"]=needed;if(buffer+.00000001<needed)warnings.Add($"{GetString(so,"name")}: {Name(GetString(leg,"itemId"))} needs {needed:F2} units of destination buffer between deliveries (currently {buffer}).");
+            leg["buffer"]=needed;if(buffer+.00000001<needed)warnings.Add($"{GetString(so,"name")}: {Engine.Name(GetString(leg,"itemId"))} needs {needed:F2} units of destination buffer between deliveries (currently {buffer}).");
         }
         var expeditionReports=expeditions.Select(BuildExpeditionRow).ToList();
         var reports=bases.Select(BuildBaseReport).ToList();
@@ -162,10 +165,11 @@ public sealed partial class PlannerEngine:IDisposable {
         // The set of connected nodes must be built before Power and the node summaries run, as
         // they may read it.
         connected=ToObjectList(p["powerLinks"]).SelectMany(l=>new[]{GetString(l,"from"),GetString(l,"to")}).ToHashSet();
-        var power=Power(bases.Select(BuildNodeSummary).ToList(),ToObjectList(p["powerLinks"]));
+        power=Engine.Power(bases.Select(BuildNodeSummary).ToList(),ToObjectList(p["powerLinks"]));
         var chainsReport=bases.Select(BuildBasePlan).ToList();
         return BuildObject("bases",ToJsonArray(chainsReport),"network",BuildObject("warnings",(flow["warnings"] as JsonArray??new JsonArray()).Select(v=>GetString(v,null)).Concat(warnings),"shipments",ToJsonArray(shipmentReports),"storage",ToJsonArray(storage),
             "expeditions",ToJsonArray(expeditionReports),"power",power,"portRates",ToJsonArray(portRates),
             "demands",ToJsonArray(reports)));
+    }
     }
 }

@@ -9,8 +9,7 @@ namespace Cydetro.Planner;
 
 public sealed partial class PlannerEngine : IDisposable
 {
-    private readonly JsonObject dataset;
-    private readonly Dictionary<string, JsonObject> items, buildings; private void MigratePads(JsonObject p)
+    private void MigratePads(JsonObject p)
     {
         foreach (var b in ToObjectList(p["bases"]))
         {
