@@ -16,7 +16,7 @@ public sealed partial class PlannerEngine : IDisposable
             // Value must be positive, and is required only in machines mode; target mode may leave
             // it out.
             Text(r, "id", 200); Choice(r, "mode", "machines", "target"); Number(r, "value", double.Epsilon, 1000000000, GetString(r, "mode") == "machines");
-            Require(recipes.TryGetValue(GetString(r, "recipeId"), out var rec) && ToObjectList(rec["outputs"]).Any(o => GetString(o, "itemId") == GetString(r, "itemId") && GetNumberOr(o, "amountPerCycle") > 0), "Unknown recipe or output: " + GetString(r, "recipeId"));
+            Require(recipes.TryGetValue(GetString(r, "recipeId"), out var rec) && ToObjectList(rec["outputs"]).Any(new OutputBuildingFilter { Recipe = r }.ProducesOutput), "Unknown recipe or output: " + GetString(r, "recipeId"));
             // An empty building ID means no building was chosen and skips the compatibility test.
             Require(GetString(r, "buildingId") == "" || Compatible(rec).Any(b => GetString(b, "id") == GetString(r, "buildingId")), "Incompatible building for " + GetString(r, "recipeId"));
         }
@@ -27,7 +27,7 @@ public sealed partial class PlannerEngine : IDisposable
             else
             {
                 if (GetString(e, "kind") == "warehouse" || GetString(e, "kind") == "shuttle")
-                    foreach (var id in ToObjectList(p["logistics"]?["routes"]).Where(r => GetString(r, "itemId") != "").Select(r => GetString(r, "itemId")).Concat(ToObjectList(e["shuttleSlots"]).Select(r => GetString(r, "itemId"))).Distinct())
+                    foreach (var id in ToObjectList(p["logistics"]?["routes"]).Where(new SourceNodeFilter { Source = e }.ConnectsSource).Select(r => GetString(r, "itemId")).Concat(ToObjectList(e["shuttleSlots"]).Select(r => GetString(r, "itemId"))).Distinct())
                         if (items.ContainsKey(id) && !ToObjectList(e["inventory"]).Any(i => GetString(i, "itemId") == id)) Arr(e, "inventory").Add(BuildObject("itemId", id, "quantity", 0));
                 // Warehouses and shuttles may hold an empty inventory, while every other
                 // non-deposit kind needs at least one stock row; the fill-in above runs first so
@@ -53,9 +53,9 @@ public sealed partial class PlannerEngine : IDisposable
             if (u["fuelPerMinute"] is not null) Number(u, "fuelPerMinute", double.Epsilon, 1000000000, false);
             if (GetString(u, "fuelItemId") != "") Require(Fuel(u) && (Solid(GetString(u, "fuelItemId")) || GetString(u, "fuelItemId") is "Ethanol" or "XenicOil"), "Unsupported fuel.");
         }
-        // Only enabled utilities count toward the one-per-building rule; a disabled duplicate is
-        // allowed.
-        Unique(ToObjectList(p["utilities"]).Where(u => GetString(u, "enabled") != "False").Select(u => GetString(u, "buildingId")), "Each command building can be selected once.");
+        // Only enabled command buildings count toward the one-per-building rule; a disabled
+        // duplicate is allowed.
+        Unique(ToObjectList(p["utilities"]).Where(u => GetString(u, "enabled") != "False" && IsCommandBuilding(u)).Select(u => GetString(u, "buildingId")), "Each command building can be selected once.");
         var labels = ToObjectList(p["labels"]); Unique(labels.Select(l => GetString(l, "id")), "Duplicate label IDs.");
         // Each card ID may appear in at most one label across all labels, and member IDs
         // containing ":label:" are refused, so labels never nest.
@@ -68,7 +68,7 @@ public sealed partial class PlannerEngine : IDisposable
             foreach (var port in ToObjectList(l["ports"]))
             {
                 Text(port, "id", 200); Text(port, "name", 80); Choice(port, "side", "in", "out");
-                Require(members!.Any(m => GetString(m, "nodeId") == GetString(port, "nodeId")) && items.ContainsKey(GetString(port, "itemId")), "Invalid label port.");
+                Require(members!.Any(new LabelPort { port = port }.MatchesNodeId) && items.ContainsKey(GetString(port, "itemId")), "Invalid label port.");
             }
         }
         if (p["positions"] is JsonObject positions) foreach (var x in positions) { Require(x.Value is JsonObject, "Invalid position."); Number((JsonObject)x.Value!, "x", double.MinValue, double.MaxValue, false); Number((JsonObject)x.Value!, "y", double.MinValue, double.MaxValue, false); }
@@ -83,7 +83,7 @@ public sealed partial class PlannerEngine : IDisposable
             logistics["routes"] = ToJsonArray(ToObjectList(logistics["routes"]).Where(r => GetString(r, "enabled") != "False"));
             // Endpoints come from the plan after sources are filled in; the pair set rejects a
             // second route with the same from, to and item.
-            var endpoints = LogisticsNodes(p).Select(n => GetString(n, "node")).ToHashSet(); var pairs = new HashSet<string>();
+            var endpoints = LogisticsNodes(p).Select(n => GetString(n, "id")).ToHashSet(); var pairs = new HashSet<string>();
             foreach (var r in ToObjectList(logistics["routes"]))
             {
                 Text(r, "id", 200);

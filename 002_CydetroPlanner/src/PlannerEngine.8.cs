@@ -11,6 +11,7 @@ public sealed partial class PlannerEngine : IDisposable
 {
     private void MigratePads(JsonObject p)
     {
+        var filler = new ShuttleSlotBuilder { Planner = this, occupied = [] };
         foreach (var b in ToObjectList(p["bases"]))
         {
             foreach (var s in ToObjectList(b["plan"]?["sources"]))
@@ -23,17 +24,13 @@ public sealed partial class PlannerEngine : IDisposable
                 // Every shuttle gets exactly four slots; candidates past the fourth are dropped by
                 // TryAddSlot.
                 var slots = Enumerable.Range(0, 4).Select(_ => BuildObject("itemId", "", "direction", "input")).ToList();
-                var at = 0;
-                void TryAddSlot(string id, string d)
-                {
-                    // Empty item ids take no slot, and slots fill in order: routes first, then
-                    // shipments.
-                    if (id != "" && at < slots.Count) { slots[at]["itemId"] = id; slots[at]["direction"] = d; at++; }
-                }
+                // Empty item ids take no slot, and slots fill in order: routes first, then
+                // shipments.
+                var cursor = new SlotCursor { slots = slots };
                 foreach (var r in ToObjectList(b["plan"]?["logistics"]?["routes"]))
                 {
-                    if (GetString(r["from"], "node") == "source:" + GetString(s, "id")) TryAddSlot(GetString(r, "itemId"), "input");
-                    if (GetString(r["to"], "node") == "source:" + GetString(s, "id")) TryAddSlot(GetString(r, "itemId"), "output");
+                    if (GetString(r["from"], "node") == "source:" + GetString(s, "id")) filler.TryAddSlot(GetString(r, "itemId"), "input", ref cursor);
+                    if (GetString(r["to"], "node") == "source:" + GetString(s, "id")) filler.TryAddSlot(GetString(r, "itemId"), "output", ref cursor);
                 }
                 foreach (var k in ToObjectList(p["shipments"]))
                     foreach (var side in new[] { "from", "to" })
@@ -41,13 +38,13 @@ public sealed partial class PlannerEngine : IDisposable
                         {
                             // Cargo leaves the "from" end, so it is an output there and an input
                             // at the "to" end; return cargo runs the other way.
-                            foreach (var c in ToObjectList(k["cargo"])) TryAddSlot(GetString(c, "itemId"), side == "from" ? "output" : "input");
-                            foreach (var c in ToObjectList(k["returnCargo"])) TryAddSlot(GetString(c, "itemId"), side == "from" ? "input" : "output");
+                            foreach (var c in ToObjectList(k["cargo"])) filler.TryAddSlot(GetString(c, "itemId"), side == "from" ? "output" : "input", ref cursor);
+                            foreach (var c in ToObjectList(k["returnCargo"])) filler.TryAddSlot(GetString(c, "itemId"), side == "from" ? "input" : "output", ref cursor);
                         }
                 s["shuttleSlots"] = ToJsonArray(slots);
             }
         }
-        var occupied = new HashSet<string>();
+        var occupied = filler.occupied;
         foreach (var s in ToObjectList(p["shipments"]))
         {
             // Shipments that already name a slot on either end keep it; both end keys are recorded
@@ -59,12 +56,13 @@ public sealed partial class PlannerEngine : IDisposable
             // slot; a product above 500 is skipped too, matching the capacity set below.
             if ((GetNumber(items.GetValueOrDefault(GetString(cargo[0], "itemId")), "storage") ?? double.PositiveInfinity) * GetNumberOr(cargo[0], "quantity") > 500) continue;
             var ports = new List<JsonObject>();
+            var state = new CargoState { cargo = cargo, SlotFiller = filler };
             foreach (var side in new[] { "from", "to" })
             {
                 var end = CloneObject(s[side]);
                 // First throws if a shipment names a base that is not in the plan.
                 var source = ToObjectList(p["bases"]).First(b => GetString(b, "id") == GetString(end, "baseId"))["plan"].AsObject();
-                var slot = ShuttlePorts(source).FirstOrDefault(s => GetString(CloneObject(s["target"]), "sourceId") == GetString(end, "sourceId"));
+                var slot = ShuttlePorts(source).FirstOrDefault(new EndSlotMatcher { side = side, end = end, CargoState = state }.IsFreeSlot);
                 if (slot != null) { end["slot"] = ToNode(slot["slot"]); ports.Add(end); }
             }
             // Slots are assigned only when both ends have a shuttle port; with one end or none,
