@@ -190,7 +190,8 @@ public sealed partial class PlannerEngine : IDisposable
                 return 0.0;
             }
             double num = 0.0;
-            IEnumerator<JsonObject> enumerator = allRoutes.Where((JsonObject r) => PlannerEngine.NodeId(r["to"]) == node && r["cargo"].AsArray().Any((JsonNode c) => PlannerEngine.GetString(c, "itemId") == item)).GetEnumerator();
+            NodeItemQuery query = new NodeItemQuery { node = node, item = item };
+            IEnumerator<JsonObject> enumerator = allRoutes.Where(query.MatchesNodeItemRoute).GetEnumerator();
             try
             {
                 while (enumerator.MoveNext())
@@ -202,14 +203,14 @@ public sealed partial class PlannerEngine : IDisposable
                         continue;
                     }
                     JsonObject jsonObject = options.Rows.GetValueOrDefault(PlannerEngine.GetString(r["to"], "node"));
-                    JsonObject jsonObject2 = PlannerEngine.ToObjectList(merged["utilities"]).FirstOrDefault((JsonObject u) => PlannerEngine.GetString(u, "buildingId") == PlannerEngine.GetString(r["to"], "buildingId") && PlannerEngine.ToObjectList(u["fuelItems"]).Any((JsonObject f) => PlannerEngine.GetString(f, "itemId") == item));
+                    JsonObject jsonObject2 = PlannerEngine.ToObjectList(merged["utilities"]).FirstOrDefault(new FuelUtilityMatcher { route = r, nodeMatcher = query }.MatchesFuelUtility);
                     if (jsonObject2 != null)
                     {
                         num += Engine.FuelDemand(jsonObject2);
                     }
                     else if (jsonObject != null)
                     {
-                        num += PlannerEngine.GetNumberOr(PlannerEngine.ToObjectList(jsonObject["inputs"]).FirstOrDefault((JsonObject c) => PlannerEngine.GetString(c, "itemId") == item), "rate");
+                        num += PlannerEngine.GetNumberOr(PlannerEngine.ToObjectList(jsonObject["inputs"]).FirstOrDefault(query.MatchesItemId), "rate");
                     }
                     else
                     {

@@ -60,7 +60,7 @@ public sealed partial class PlannerEngine : IDisposable
         {
             var f = nodes.FirstOrDefault(n => GetString(n, "id") == GetString(r["from"], "node"));
             var t = nodes.FirstOrDefault(n => GetString(n, "id") == GetString(r["to"], "node"));
-            bool invalid = f == null || t == null || GetNumber(f, "count") < GetNumberOr(r["from"], "unit") || GetNumber(t, "count") < GetNumberOr(r["to"], "unit") || !RouteCompatible(f, t, GetString(r, "itemId")) || !routeSet.CanShuttle(GetString(r["from"], "node"), GetString(r, "itemId"), "input") || routeSet.CanShuttle(GetString(r["to"], "node"), GetString(r, "itemId"), "output");
+            bool invalid = f == null || t == null || GetNumber(f, "count") < GetNumberOr(r["from"], "unit") || GetNumber(t, "count") < GetNumberOr(r["to"], "unit") || !RouteCompatible(f, t, GetString(r, "itemId")) || !routeSet.CanShuttle(GetString(r["from"], "node"), GetString(r, "itemId"), "input") || !routeSet.CanShuttle(GetString(r["to"], "node"), GetString(r, "itemId"), "output");
             r["invalid"] = invalid; if (invalid) errors.Add($"Route for {Name(GetString(r, "itemId"))} has a missing building instance or incompatible item. Edit or remove it.");
         }
         foreach (var n in nodes)
@@ -94,10 +94,11 @@ public sealed partial class PlannerEngine : IDisposable
         foreach (var r in routes.Where(r => GetString(r["from"], "node").StartsWith("dispatcher:") && !GetBool(r, "invalid")))
         {
             var visited = new HashSet<string>();
+            var start = new RouteStart { Route = r, RouteSet = routeSet };
             // The visited set stops the recursion on route cycles and makes each node be expanded
             // at most once.
-            bool reaches(string id) => visited.Add(id) && (id == GetString(r["to"], "node") || routes.Any(x => !GetBool(x, "invalid") && GetString(x["from"], "node") == id && reaches(GetString(x["to"], "node"))));
-            if (!reaches(GetString(r["from"], "node"))) errors.Add($"{GetString(nodes.First(n => GetString(n, "id") == GetString(r["from"], "node")), "title")}: no incoming supply route for {Name(GetString(r, "itemId"))}.");
+            var check = new ReachabilityCheck { visited = visited, Start = start };
+            if (!check.Reaches(GetString(r["from"], "node"))) errors.Add($"{GetString(nodes.First(start.MatchesStartNode), "title")}: no incoming supply route for {Name(GetString(r, "itemId"))}.");
         }
         // Identical warnings, such as repeated invalid routes for the same item, are reported
         // once.
@@ -143,9 +144,10 @@ public sealed partial class PlannerEngine : IDisposable
                 machine["used"] = GetNumberOr(g["perUnit"]!, unit.ToString());
                 machine["peak"] = usage;
                 machine["over"] = GetNumber(g, "limit") < usage;
-                // This counts the node's declared inputs that have no route into this particular
-                // unit, including items that are not solid.
-                machine["missingInputs"] = !GetBool(g, "perItem") ? null : (g["inputs"] as JsonArray ?? new JsonArray()).Count(i => !touching.Any(r => GetString(r["to"], "node") == GetString(g, "id") && GetNumberOr(r["to"], "unit") == unit && GetString(r, "itemId") == GetString(i)));
+                // This counts the node's declared solid inputs that have no valid route into this
+                // particular unit.
+                var counter = new SlotCounter { slots = slots, Routes = touching, SlotMatcher = new SlotMatcher { unit = unit, State = new ShuttleState { Shuttle = g, Engine = this } } };
+                machine["missingInputs"] = !GetBool(g, "perItem") ? null : (g["inputs"] as JsonArray ?? new JsonArray()).Count(counter.IsFreeSlot);
                 machine["cargo"] = ToNode(touching.Select(r => Name(GetString(r, "itemId"))));
                 w.Add(machine);
                 void Inc(string key) => slots[key] = slots.GetValueOrDefault(key) + 1;
