@@ -55,7 +55,7 @@ public static partial class CatalogValidation
                     "Invalid output in " + recipe.Id + ": " + output.ItemId);
             Ensure(recipe.WorkshopTag is null || tags.Contains(recipe.WorkshopTag), "Unknown workshop: " + recipe.Id);
             Ensure(recipe.CategoryId is null || categories.Contains(recipe.CategoryId), "Unknown recipe category: " + recipe.Id);
-            Ensure(recipe.BuildingIds.All(buildingItems.Contains) && recipe.PermitIds.All(permits.Contains),
+            Ensure(recipe.BuildingIds.All(buildingItems.Contains) && (recipe.PermitIds ?? []).All(permits.Contains),
                 "Invalid recipe linkage: " + recipe.Id);
             Number(recipe.AutoTime, "auto time", true);
             Number(recipe.ManualTime, "manual time", true);
@@ -66,7 +66,7 @@ public static partial class CatalogValidation
         foreach (var building in catalog.Buildings)
             Ensure(items.Contains(building.ItemId) && building.RecipeIds.All(recipes.Contains)
                 && building.ConstructionRecipeIds.All(recipes.Contains)
-                && (building.UpgradeFromItemId is null || items.Contains(building.UpgradeFromItemId)),
+                && (building.UpgradeFromItemId is null or "" || items.Contains(building.UpgradeFromItemId)),
                 "Invalid building linkage: " + building.ItemId);
 
         foreach (var type in catalog.Tables["itemType"])

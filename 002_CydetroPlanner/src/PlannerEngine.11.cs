@@ -25,10 +25,10 @@ public sealed partial class PlannerEngine : IDisposable
             // Item rows are built in inventory order, and BuildItemRow accumulates into used as it
             // goes. Reordering this list changes every row's start and empty times.
             List<JsonObject> list = PlannerEngine.ToObjectList(s["inventory"]).Select(BuildItemRow).ToList();
-            bool num = list.Any((JsonObject i) => PlannerEngine.GetNumberOr(i, "quantity", 0.0) > 0.0);
+            bool num = list.Any((JsonObject i) => PlannerEngine.GetNumberOr(i, "quantity", 0.0) > 0.0 && PlannerEngine.GetNumberOr(i, "drain", 1.0) <= 1E-09);
             bool flag = list.Any((JsonObject i) => PlannerEngine.GetBool(i, "unknown"));
-            // emptyMinutes is set only when the source holds no stock and no item is unknown. A
-            // row with a null time counts as -1, and an empty inventory yields 0 through
+            // emptyMinutes is set only when no stock sits idle (held with no drain) and no item is
+            // unknown. A row with a null time counts as -1, and an empty inventory yields 0 through
             // DefaultIfEmpty.
             return PlannerEngine.BuildObject(["source", s, "rate", null, "deposit", null, "volume", Engine.Volume(s["inventory"]), "inventory", PlannerEngine.ToJsonArray(list), "emptyMinutes", !(num || flag) ? ((object)list.Select((JsonObject i) => PlannerEngine.GetNumber(i, "emptyMinutes") ?? (-1.0)).DefaultIfEmpty().Max()) : null, "hasIdleStock", (object)num, "unknown", (object)flag]);
         }

@@ -7,8 +7,8 @@ public sealed partial class PlannerEngine : IDisposable
     {
         Require(GetNumberOr(p, "version", 0) == 1, "Unsupported plan version.");
         Text(p, "name", 120); Text(p, "dataVersion", 200); Number(p, "extraCycleSeconds", 0, 3600, false);
-        // Rows must contain at least one entry while sources and utilities may be absent; IDs must
-        // be unique within each list.
+        // Rows must be present, though the list may be empty, while sources and utilities may be
+        // absent; IDs must be unique within each list.
         foreach (var c in new[] { "rows", "sources", "utilities" }) { ArrayLimit(p, c, 1000, 0, c != "rows"); Unique(ToObjectList(p[c]).Select(o => GetString(o, "id")), $"Duplicate {c} IDs."); }
         ArrayLimit(p, "labels", 200, 0, true);
         foreach (var r in ToObjectList(p["rows"]))

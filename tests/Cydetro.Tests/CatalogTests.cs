@@ -39,6 +39,17 @@ public class CatalogTests
     }
 
     [Fact]
+    public void RecipeWithoutPermitsAndBaseTierBuildingPassValidation()
+    {
+        var catalog = JsonNode.Parse(File.ReadAllText(Shipped))!.AsObject();
+        catalog["recipes"]![0]!["permitIds"] = null;
+        catalog["buildings"]![0]!["upgradeFromItemId"] = "";
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, catalog.ToJsonString());
+        Assert.Null(CatalogFormat.Load(path).Recipes[0].PermitIds);
+    }
+
+    [Fact]
     public void CatalogOperationListsUtilitiesFuelsAndRecipeChoices()
     {
         var catalog = new PlannerEngine().Call("catalog");

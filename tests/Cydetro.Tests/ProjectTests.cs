@@ -19,10 +19,16 @@ public class ProjectTests
     [Fact]
     public void ParseGivesPadsTheirSlotsAndShipmentsTheirSlot()
     {
-        var p = Parsed();
+        var project = Project();
+        var second = project["shipments"]![0]!.DeepClone();
+        second["id"] = "ship2";
+        project["shipments"]!.AsArray().Add(second);
+        var p = Engine.Call("parse", project);
         // Pad A gets Ingot once as an output, though a route brings it in and the shipment takes it away.
         Assert.Equal(["Ingot:output", ":input", ":input", ":input"], Find(Plan(p, 0)["sources"], "pad")["shuttleSlots"]!.AsArray().Select(s => (string)s!["itemId"]! + ":" + (string)s["direction"]!));
         Assert.Equal(0, (int)p["shipments"]![0]!["to"]!["slot"]!);
+        // The pad's one Ingot slot is taken, so the second shipment gets none.
+        Assert.Null(p["shipments"]![1]!["from"]!["slot"]);
         // Only items routed to or from a warehouse get a zero stock row there.
         Assert.Equal(["Coal", "Plate"], Find(Plan(p, 0)["sources"], "wh")["inventory"]!.AsArray().Select(i => (string)i!["itemId"]!));
         Assert.True((bool)Find(Plan(p, 1)["sources"], "wh")["expeditionInput"]!);

@@ -44,6 +44,8 @@ public class ReportTests
         Assert.Equal(23.333333, (double)Find(totals["balance"], "Ingot")["net"]!, 5);
         Assert.Equal(500, (double)totals["resources"]!["budget"]!);
         Assert.Equal(13, (double)totals["machines"]!["known"]!);
+        // The store's 200 coal feeds the generator at 6 per minute.
+        Assert.Equal(33.333333, (double)totals["supplies"]!.AsArray().Single(s => (string)s!["source"]!["id"]! == "wh")!["emptyMinutes"]!, 5);
     }
 
     [Fact]
