@@ -24,14 +24,14 @@ public static partial class CatalogValidation
         foreach (var table in new[] { "itemType", "itemTag", "attribute", "permit" })
         {
             Ensure(catalog.Tables.ContainsKey(table), "Missing table " + table);
-            UniqueKeys(catalog.Tables[table].Select(e => CatalogBuilder.S(e, "id") ?? ""), table);
+            UniqueKeys(catalog.Tables[table].Select(e => CatalogJson.GetString(e, "id") ?? ""), table);
         }
         // These sets may hold null when an entry has no id. Duplicates and blank ids were already
         // rejected above.
-        var categories = catalog.Tables["itemType"].Select(e => CatalogBuilder.S(e, "id")).ToHashSet();
-        var tags = catalog.Tables["itemTag"].Select(e => CatalogBuilder.S(e, "id")).ToHashSet();
-        var attributes = catalog.Tables["attribute"].Select(e => CatalogBuilder.S(e, "id")).ToHashSet();
-        var permits = catalog.Tables["permit"].Select(e => CatalogBuilder.S(e, "id")).ToHashSet();
+        var categories = catalog.Tables["itemType"].Select(e => CatalogJson.GetString(e, "id")).ToHashSet();
+        var tags = catalog.Tables["itemTag"].Select(e => CatalogJson.GetString(e, "id")).ToHashSet();
+        var attributes = catalog.Tables["attribute"].Select(e => CatalogJson.GetString(e, "id")).ToHashSet();
+        var permits = catalog.Tables["permit"].Select(e => CatalogJson.GetString(e, "id")).ToHashSet();
         foreach (var item in catalog.Items)
         {
             // The stored RuntimeId must equal the value recomputed from Guid, so the two can never
@@ -71,18 +71,18 @@ public static partial class CatalogValidation
 
         foreach (var type in catalog.Tables["itemType"])
         {
-            var parent = CatalogBuilder.S(type, "parent");
+            var parent = CatalogJson.GetString(type, "parent");
             // A null or empty parent marks a top-level category.
             Ensure(parent is null or "" || categories.Contains(parent), "Unknown category parent");
-            Attrs(CatalogBuilder.A(CatalogBuilder.P(type, "defaultAttributes")));
+            Attrs(CatalogJson.GetElements(CatalogJson.GetProperty(type, "defaultAttributes")));
         }
         foreach (var entry in catalog.Tables["permit"])
         {
-            var unlocks = CatalogBuilder.P(entry, "unlocks");
-            Ensure(CatalogBuilder.A(CatalogBuilder.P(unlocks, "craft")).All(
-                e => recipes.Contains(CatalogBuilder.S(e, "craft") ?? "")), "Unknown permit recipe");
-            Ensure(CatalogBuilder.A(CatalogBuilder.P(unlocks, "item")).All(
-                e => items.Contains(CatalogBuilder.S(e, "item") ?? "")), "Unknown permit item");
+            var unlocks = CatalogJson.GetProperty(entry, "unlocks");
+            Ensure(CatalogJson.GetElements(CatalogJson.GetProperty(unlocks, "craft")).All(
+                e => recipes.Contains(CatalogJson.GetString(e, "craft") ?? "")), "Unknown permit recipe");
+            Ensure(CatalogJson.GetElements(CatalogJson.GetProperty(unlocks, "item")).All(
+                e => items.Contains(CatalogJson.GetString(e, "item") ?? "")), "Unknown permit item");
         }
 
         // Each triple names a source table, a column and the exact typeStr it must have; a nested
@@ -103,13 +103,13 @@ public static partial class CatalogValidation
             ("craft@inputs", "item", "6:item"),
         })
             Ensure(catalog.Schemas.TryGetValue(table, out var schema)
-                && schema.EnumerateArray().Any(c => CatalogBuilder.S(c, "name") == field && CatalogBuilder.S(c, "typeStr") == expected),
+                && schema.EnumerateArray().Any(c => CatalogJson.GetString(c, "name") == field && CatalogJson.GetString(c, "typeStr") == expected),
                 "Source schema changed: " + table + "." + field);
 
         void Attrs(IEnumerable<JsonElement> entries)
         {
             foreach (var entry in entries)
-                Ensure(attributes.Contains(CatalogBuilder.S(entry, "attr")), "Unknown attribute");
+                Ensure(attributes.Contains(CatalogJson.GetString(entry, "attr")), "Unknown attribute");
         }
     }
 
