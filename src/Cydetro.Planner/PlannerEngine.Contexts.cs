@@ -103,10 +103,10 @@ public sealed partial class PlannerEngine : IDisposable
 
     private sealed class EntityPorts
     {
-        public PlannerEngine.Entity Entity2;
+        public PlannerEngine.Entity Entity;
         public FlowContext Context;
 
-        internal bool IsAttached(JsonObject r) => NodeId(r["from"]) == Entity2.Id || NodeId(r["to"]) == Entity2.Id;
+        internal bool IsAttached(JsonObject r) => NodeId(r["from"]) == Entity.Id || NodeId(r["to"]) == Entity.Id;
 
         internal JsonArray BuildPorts(string side, ref CargoBuffer a)
         {
@@ -114,9 +114,9 @@ public sealed partial class PlannerEngine : IDisposable
             // Recipes list the items they declare. Storages and dispatchers carry whatever cargo
             // is in play on both sides, and other entities have no inputs and only their declared
             // outputs.
-            IEnumerable<string> items = Entity2.Kind == "recipe" ? (side == "in" ? Entity2.Inputs : Entity2.Outputs).Keys
-                : side == "in" ? (Entity2.Storage || Entity2.Kind == "dispatcher" ? (IEnumerable<string>)a.cargo : new List<string>())
-                : Entity2.Storage || Entity2.Kind == "dispatcher" ? (IEnumerable<string>)a.cargo : Entity2.Outputs.Keys;
+            IEnumerable<string> items = Entity.Kind == "recipe" ? (side == "in" ? Entity.Inputs : Entity.Outputs).Keys
+                : side == "in" ? (Entity.Storage || Entity.Kind == "dispatcher" ? (IEnumerable<string>)a.cargo : new List<string>())
+                : Entity.Storage || Entity.Kind == "dispatcher" ? (IEnumerable<string>)a.cargo : Entity.Outputs.Keys;
             return ToJsonArray(items.Select(builder.BuildPort));
         }
     }
@@ -129,7 +129,7 @@ public sealed partial class PlannerEngine : IDisposable
         internal JsonObject BuildPort(string item)
         {
             var filter = new ItemFilter { item = item, Builder = this };
-            PlannerEngine.Entity e = Owner.Entity2;
+            PlannerEngine.Entity e = Owner.Entity;
             // Current flow is null when the entity or any matching link touches an unknown node.
             // Recipe ports use the rate times utilization; other entities sum the flows of their
             // links.
@@ -143,8 +143,8 @@ public sealed partial class PlannerEngine : IDisposable
         public string item;
         public PortBuilder Builder;
 
-        internal bool MatchesUnknownLink(JsonObject r) => GetString(r, "itemId") == item && NodeId(r[Builder.side == "in" ? "to" : "from"]) == Builder.Owner.Entity2.Id && (Builder.Owner.Context.unknown.Contains(NodeId(r["from"])) || Builder.Owner.Context.unknown.Contains(NodeId(r["to"])));
-        internal bool MatchesLink(JsonObject r) => GetString(r, "itemId") == item && NodeId(r[Builder.side == "in" ? "to" : "from"]) == Builder.Owner.Entity2.Id;
+        internal bool MatchesUnknownLink(JsonObject r) => GetString(r, "itemId") == item && NodeId(r[Builder.side == "in" ? "to" : "from"]) == Builder.Owner.Entity.Id && (Builder.Owner.Context.unknown.Contains(NodeId(r["from"])) || Builder.Owner.Context.unknown.Contains(NodeId(r["to"])));
+        internal bool MatchesLink(JsonObject r) => GetString(r, "itemId") == item && NodeId(r[Builder.side == "in" ? "to" : "from"]) == Builder.Owner.Entity.Id;
     }
 
     private sealed class GroupSourceFilter
@@ -156,30 +156,26 @@ public sealed partial class PlannerEngine : IDisposable
 
     private sealed class RowMatcher
     {
-        public JsonObject Row2;
+        public JsonObject Row;
 
-        internal bool MatchesRowId(JsonObject e) => GetString(e, "id") == GetString(Row2, "id");
+        internal bool MatchesRowId(JsonObject e) => GetString(e, "id") == GetString(Row, "id");
     }
 
     private sealed class OutputOrder
     {
-        public PlannerEngine.Entity Entity3;
+        public PlannerEngine.Entity Entity;
         public FlowContext Context;
 
         /// <summary>
         /// Outputs that have no registered order sort as -1, ahead of any ordered output.
         /// </summary>
-        internal int GetOrder(string i) => Context.order.GetValueOrDefault(Context.RegisterNode(Entity3, i, "out"), -1);
+        internal int GetOrder(string i) => Context.order.GetValueOrDefault(Context.RegisterNode(Entity, i, "out"), -1);
     }
 
     private sealed class ItemContext
     {
         public string item;
         public FlowContext Context;
-        public Func<JsonObject, bool> ItemLinkFilter;
-        public Func<PlannerEngine.Entity, bool> EntityFilter;
-        public Func<JsonObject, bool> RouteFilter;
-        public Func<PlannerEngine.Entity, bool> ExtraEntityFilter;
 
         /// <summary>
         /// Unknown entities add no input demand, and a missing rate or utilization counts as 0.
@@ -205,7 +201,6 @@ public sealed partial class PlannerEngine : IDisposable
         public double bound;
         public Dictionary<string, FlowEdge> sinks;
         public ItemContext ItemContext;
-        public Func<PlannerEngine.Entity, bool> StorageFilter;
 
         /// <summary>
         /// An explicit cap in the budget takes precedence over the option cap. Either one is
@@ -221,10 +216,10 @@ public sealed partial class PlannerEngine : IDisposable
 
     private sealed class EntityScope
     {
-        public PlannerEngine.Entity Entity4;
+        public PlannerEngine.Entity Entity;
         public ItemFlowScope Limit;
 
-        internal bool MatchesSinkLink(JsonObject r) => NodeId(r["from"]) == Entity4.Id && GetString(r, "itemId") == Limit.ItemContext.item && Limit.ItemContext.Context.EntitiesById[NodeId(r["to"])].Kind != "recipe";
+        internal bool MatchesSinkLink(JsonObject r) => NodeId(r["from"]) == Entity.Id && GetString(r, "itemId") == Limit.ItemContext.item && Limit.ItemContext.Context.EntitiesById[NodeId(r["to"])].Kind != "recipe";
     }
 
     private sealed class RouteSet
@@ -321,12 +316,12 @@ public sealed partial class PlannerEngine : IDisposable
 
     private sealed class MachineRenamer
     {
-        public JsonObject Row3;
+        public JsonObject Request;
         public string group;
         public int unit;
         public JsonObject replacement;
 
-        internal bool MatchesRow(JsonObject r) => GetString(r, "id") == GetString(Row3, "rowId");
+        internal bool MatchesRow(JsonObject r) => GetString(r, "id") == GetString(Request, "rowId");
 
         internal string RenameNode(string id)
         {

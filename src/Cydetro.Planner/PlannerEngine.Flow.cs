@@ -29,8 +29,6 @@ public sealed partial class PlannerEngine : IDisposable
     public List<Entity> demandOrder;
     public Dictionary<string, double> utilizationLimits;
     public Solution solution;
-    public Func<Entity, bool> EntityFilter, IsSourceEntity;
-    public Func<JsonObject, int> RankOf;
 
     /// <summary>
     /// Builds one entity per placed machine instance, links them by explicit and automatic liquid
@@ -158,7 +156,7 @@ public sealed partial class PlannerEngine : IDisposable
         splitResolved = true;
         order = sorted.Select((k, i) => (k, i)).ToDictionary(x => x.k, x => x.i);
         rank = entities.ToDictionary(e => e.Id, MaxOutputRank);
-        demandOrder = entities.OrderBy(RankOf2).ToList();
+        demandOrder = entities.OrderBy(RankOf).ToList();
         utilizationLimits = entities.ToDictionary(e => e.Id, e => e.Utilization.GetValueOrDefault());
         solution = SolveWithSplits(null);
         var emergencyResolved = false;
@@ -212,7 +210,7 @@ public sealed partial class PlannerEngine : IDisposable
         var machines = new JsonObject();
         foreach (var e in entities)
         {
-            var ports = new EntityPorts { Entity2 = e, Context = this };
+            var ports = new EntityPorts { Entity = e, Context = this };
             var stockCargo = e.Stock.Keys;
             var routeCargo = valid.Where(ports.IsAttached).Select(r => GetString(r, "itemId"));
             var cargo = new CargoBuffer { cargo = stockCargo.Concat(routeCargo).Distinct().ToList() };

@@ -43,7 +43,7 @@ public sealed partial class PlannerEngine : IDisposable {
     private sealed class OutputBuildingFilter { public JsonObject Recipe; internal bool ProducesOutput(JsonObject o) => GetString(o, "id") == GetString(Recipe, "outputId") && GetNumberOr(o, "qty", 0) > 0; internal bool BuildsBuilding(JsonObject b) => GetString(b, "id") == GetString(Recipe, "buildingId"); }
 
     private sealed class SourceNodeFilter { public JsonObject Source; public Func<JsonObject, bool> Predicate; internal bool ConnectsSource(JsonObject r) => GetString(r["from"], "node") == "source:" + GetString(Source, "id") || GetString(r["to"], "node") == "source:" + GetString(Source, "id"); }
-    private sealed class ItemFilter2 { public string item; internal bool MatchesItem(JsonObject i) => GetString(i, "itemId") == item; }
+    private sealed class ItemIdFilter { public string item; internal bool MatchesItem(JsonObject i) => GetString(i, "itemId") == item; }
     private sealed class BuildingFilter { public JsonObject Utility; internal bool MatchesUtilityBuilding(JsonObject b) => GetString(b, "id") == GetString(Utility, "buildingId"); }
     private sealed class LabelPort { public JsonObject port; internal bool MatchesNodeId(JsonNode? m) => GetString(m, null) == GetString(port, "nodeId"); }
 

@@ -50,7 +50,7 @@ public sealed partial class PlannerEngine : IDisposable
             // Each route with N shuttles becomes N entries with shuttles=1; the first keeps the
             // original id, the rest get "<id>~shuttle-<n>" with the id cut to 170 chars, and an
             // "x" is appended until the id clashes with no route id or id already generated.
-            for(var i=0;i<GetNumberOr(r,"shuttles",0);i++){var c=CloneObject(r);if(i>0){var c2=GetString(r,"id")[..Math.Min(170,GetString(r,"id").Length)]+"~shuttle-"+(i+1);while(ids.Contains(c2))c2+="x";ids.Add(c2);c["id"]=c2;}
+            for(var i=0;i<GetNumberOr(r,"shuttles",0);i++){var c=CloneObject(r);if(i>0){var copyId=GetString(r,"id")[..Math.Min(170,GetString(r,"id").Length)]+"~shuttle-"+(i+1);while(ids.Contains(copyId))copyId+="x";ids.Add(copyId);c["id"]=copyId;}
                 // Names are suffixed " #n" only when a route has more than one shuttle; the name
                 // is cut to 105 chars first, so "Ore run" with 3 shuttles gives "Ore run #1" to
                 // "Ore run #3".

@@ -88,7 +88,7 @@ public sealed partial class PlannerEngine:IDisposable {
             foreach(var(dir,item,from,to) in new[] {
                 ("out","cargo","from","to"),("return","returnCargo","to","from")}) {
                 foreach(var o in ToObjectList(r[item]))
-                    if(!invalid&&!reused&&!overbooked)AddRoute2("flight:"+GetString(r,"id")+":"+dir+":"+GetString(o,"itemId"),r[from],r[to],GetString(o,"itemId"),GetNumberOr(o,"quantity")*GetNumberOr(r,"shuttles")/GetNumberOr(r,"roundTripMinutes"));
+                    if(!invalid&&!reused&&!overbooked)AddDeliveryRoute("flight:"+GetString(r,"id")+":"+dir+":"+GetString(o,"itemId"),r[from],r[to],GetString(o,"itemId"),GetNumberOr(o,"quantity")*GetNumberOr(r,"shuttles")/GetNumberOr(r,"roundTripMinutes"));
             }
             if(new[]{"cargo","returnCargo"}.Any(new ShipmentContext{Record=r,Context=this}.IsVolumeUnknown))warnings.Add(GetString(r,"name")+": cargo volume is unknown; verify capacity.");
             // Each direction is checked on its own against the 1000 volume limit, using only the
@@ -102,7 +102,7 @@ public sealed partial class PlannerEngine:IDisposable {
                 // A repeating expedition supplies its whole inventory every interval. For example,
                 // 60 units every 30 minutes give 2 per minute at the source's first machine port.
                 options.Recurring[QualifiedGroup(GetString(e,"baseId"),"source:"+GetString(e,"sourceId"))+":machine:1"]=ToObjectList(source["inventory"]).ToDictionary(i=>GetString(i,"itemId"),i=>GetNumberOr(i,"quantity")/GetNumberOr(e,"intervalMinutes"));
-                foreach(var item in ToObjectList(source["inventory"]))AddRoute2("expedition:"+GetString(e,"id")+":"+GetString(item,"itemId"),e,BuildObject("baseId",GetString(e,"baseId"),"sourceId",GetString(e,"destinationId")),
+                foreach(var item in ToObjectList(source["inventory"]))AddDeliveryRoute("expedition:"+GetString(e,"id")+":"+GetString(item,"itemId"),e,BuildObject("baseId",GetString(e,"baseId"),"sourceId",GetString(e,"destinationId")),
                     GetString(item,"itemId"),GetNumberOr(item,"quantity")/GetNumberOr(e,"intervalMinutes"));
             }
         }

@@ -107,7 +107,6 @@ public sealed partial class PlannerEngine : IDisposable
         public Func<JsonNode, bool> NodeFilter;
         public Func<JsonNode, bool> EndpointFilter;
         public Func<JsonObject, string> NameSelector;
-        public Func<JsonObject, bool> RowFilter;
 
         internal bool IsShuttleValid(JsonObject r)
         {
@@ -115,7 +114,7 @@ public sealed partial class PlannerEngine : IDisposable
             return Engine.ShuttleValid(Plan, r);
         }
 
-        internal void AddRoute2(string key, JsonNode from, JsonNode to, string item, double cap)
+        internal void AddDeliveryRoute(string key, JsonNode from, JsonNode to, string item, double cap)
         {
 
             // Both endpoints use unit 1 on the grouped source node. The cap is stored under the

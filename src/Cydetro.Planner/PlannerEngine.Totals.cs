@@ -53,6 +53,6 @@ namespace Cydetro.Planner; public sealed partial class PlannerEngine:IDisposable
   // A link's capacity is the smallest of its requested amount (unlimited when that is 0 or less)
   // and the capacities of both end bases. An end id that matches no base yields a capacity of 0.
   var arcs=links.Select(l=>g.Add(GetString(l,"from")+":out",GetString(l,"to")+":in",Math.Min(GetNumberOr(l,"requestedMA")>0?GetNumberOr(l,"requestedMA"):double.MaxValue,Math.Min(GetNumberOr(bases.FirstOrDefault(b=>GetString(b,"id")==GetString(l,"from")),"capacity"),GetNumberOr(bases.FirstOrDefault(b=>GetString(b,"id")==GetString(l,"to")),"capacity"))))).ToList();g.Run();
-  var transfers=bases.ToDictionary(b=>GetString(b,"id"),_=>0d);var links2=links.Select((l,i)=>{var x=CloneObject(l);var moved=Moved(arcs[i]);if(transfers.ContainsKey(GetString(l,"from")))transfers[GetString(l,"from")]-=moved;if(transfers.ContainsKey(GetString(l,"to")))transfers[GetString(l,"to")]+=moved;x["current"]=moved;x["max"]=arcs[i].Initial;return x;});return BuildObject(new object[]{"links",ToJsonArray(links2),"transfers",transfers});}
+  var transfers=bases.ToDictionary(b=>GetString(b,"id"),_=>0d);var solvedLinks=links.Select((l,i)=>{var x=CloneObject(l);var moved=Moved(arcs[i]);if(transfers.ContainsKey(GetString(l,"from")))transfers[GetString(l,"from")]-=moved;if(transfers.ContainsKey(GetString(l,"to")))transfers[GetString(l,"to")]+=moved;x["current"]=moved;x["max"]=arcs[i].Initial;return x;});return BuildObject(new object[]{"links",ToJsonArray(solvedLinks),"transfers",transfers});}
  #endregion
 }
