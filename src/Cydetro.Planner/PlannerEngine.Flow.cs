@@ -48,17 +48,17 @@ public sealed partial class PlannerEngine : IDisposable
             var row = options.Rows.GetValueOrDefault(group) ??
                 ToObjectList(totals["rows"]).FirstOrDefault(matcher.MatchesRecipe);
             var supply = ToObjectList(totals["supplies"]).FirstOrDefault(matcher.MatchesSource);
-            var programLine = ToObjectList(plan["utilities"]).FirstOrDefault(matcher.MatchesUtility);
+            var fuelUtility = ToObjectList(plan["utilities"]).FirstOrDefault(matcher.MatchesUtility);
             var entity = new Entity
             {
                 Id = GetString(instance, "id"),
                 Group = group,
-                Kind = programLine is not null ? "recipe" : GetString(instance, "kind"),
+                Kind = fuelUtility is not null ? "recipe" : GetString(instance, "kind"),
                 Utilization = GetBool(instance, "invalidInstance") ? null : row is null ? 1 : GetNumber(row, "utilization"),
                 Storage = GetString(supply?["source"], "kind") is "warehouse" or "shuttle" or "cistern" or "plasma"
             };
-            if (programLine is not null && GetString(programLine, "fuelItemId") != "")
-                entity.Inputs[GetString(programLine, "fuelItemId")] = Engine.FuelDemand(programLine);
+            if (fuelUtility is not null && GetString(fuelUtility, "fuelItemId") != "")
+                entity.Inputs[GetString(fuelUtility, "fuelItemId")] = Engine.FuelDemand(fuelUtility);
             if (row is not null)
             {
                 foreach (var ingredient in ToObjectList(row["recipe"]?["inputs"]))
@@ -159,7 +159,7 @@ public sealed partial class PlannerEngine : IDisposable
         demandOrder = entities.OrderBy(RankOf).ToList();
         utilizationLimits = entities.ToDictionary(e => e.Id, e => e.Utilization.GetValueOrDefault());
         solution = SolveWithSplits(null);
-        var emergencyResolved = false;
+        var settled = false;
         // Capped at 200 rounds; if the loop never settles, every machine is reported as unknown
         // below.
         for (var round = 0; round < 200; round++)
@@ -201,10 +201,10 @@ public sealed partial class PlannerEngine : IDisposable
                 }
             }
             if (reduced) { solution = SolveWithSplits(null); continue; }
-            emergencyResolved = true;
+            settled = true;
             break;
         }
-        if (!emergencyResolved || !splitResolved)
+        if (!settled || !splitResolved)
             foreach (var e in entities) unknown.Add(e.Id);
         var outputRoutes = routes.Concat(automatic).Select(BuildRow).ToList();
         var machines = new JsonObject();

@@ -119,7 +119,7 @@ public sealed partial class PlannerEngine:IDisposable {
         foreach(var b in bases) foreach(var s in ToObjectList(b["plan"]?["sources"])
             .Where(s=>GetString(s,"kind") is not("deposit"or"expedition"))) {
             var node=QualifiedGroup(GetString(b,"id"),"source:"+GetString(s,"id"));
-            var legs=new InboundLegCollector{source=s,baseContext=new BaseContext{baseData=b,planBuilder=this}};
+            var legs=new InboundLegCollector{source=s,baseContext=new BaseContext{baseData=b,analyzer=this}};
             Dictionary<string,double> inflow=new(),outflow=new();bool unknown=false;
             // Flows are summed across every machine port of the storage node. A missing current
             // rate makes the whole storage unknown, and its empty time and volume rate are then

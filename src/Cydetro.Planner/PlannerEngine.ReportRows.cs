@@ -244,7 +244,7 @@ public sealed partial class PlannerEngine : IDisposable
         internal JsonObject BuildBaseReport(JsonObject b)
         {
             BaseReceipts receipts = new BaseReceipts();
-            receipts.planBuilder = this;
+            receipts.analyzer = this;
             receipts.baseData = b;
             receipts.received = new Dictionary<string, double?>();
             foreach (JsonObject shipmentReport in shipmentReports)
@@ -285,7 +285,7 @@ public sealed partial class PlannerEngine : IDisposable
         internal double? SupplyAt(JsonObject b, string source, string item, string direction)
         {
             NodeRateCalculator calculator = new NodeRateCalculator();
-            calculator.planBuilder = this;
+            calculator.analyzer = this;
             calculator.item = item;
             calculator.direction = direction;
             calculator.plan = (JsonObject)b["plan"];
