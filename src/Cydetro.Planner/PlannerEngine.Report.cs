@@ -55,9 +55,9 @@ public sealed partial class PlannerEngine:IDisposable {
                     Arr((JsonObject)merged["logistics"],"routes").Add(rr);
                 }
             }
-            foreach(var kind in new[]{("recipe","rows"),("source","sources"),("utility","utilities")})
-                foreach(var o in ToObjectList(plan[kind.Item2]))
-                    options.Bases[QualifiedGroup(bid,kind.Item1+":"+GetString(o,"id"))]=bid;
+            foreach(var (kind,list) in new[]{("recipe","rows"),("source","sources"),("utility","utilities")})
+                foreach(var o in ToObjectList(plan[list]))
+                    options.Bases[QualifiedGroup(bid,kind+":"+GetString(o,"id"))]=bid;
         }
         // Warnings are reset here, after merging, so every message comes from this call only.
         warnings=new();
@@ -124,8 +124,8 @@ public sealed partial class PlannerEngine:IDisposable {
             // Flows are summed across every machine port of the storage node. A missing current
             // rate makes the whole storage unknown, and its empty time and volume rate are then
             // reported as null.
-            foreach(var port in (JsonObject)flow["ports"]!) if(port.Key.StartsWith(node+":machine:")) foreach(var kind in new[]{("inputs",inflow),("outputs",outflow)}) foreach(var o in ToObjectList(port.Value?[kind.Item1]))
-                if(o["current"]==null) unknown=true;else kind.Item2[GetString(o,"itemId")]=kind.Item2.GetValueOrDefault(GetString(o,"itemId"))+GetNumberOr(o,"current");
+            foreach(var port in (JsonObject)flow["ports"]!) if(port.Key.StartsWith(node+":machine:")) foreach(var (side,totals) in new[]{("inputs",inflow),("outputs",outflow)}) foreach(var o in ToObjectList(port.Value?[side]))
+                if(o["current"]==null) unknown=true;else totals[GetString(o,"itemId")]=totals.GetValueOrDefault(GetString(o,"itemId"))+GetNumberOr(o,"current");
             var old=ToObjectList(s["inventory"]).ToDictionary(i=>GetString(i,"itemId"),i=>GetNumberOr(i,"quantity"));
             double change=0;double? emptyMinutes=null;
             foreach(var item in old.Keys.Concat(inflow.Keys).Concat(outflow.Keys).Distinct()) {
